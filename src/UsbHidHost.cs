@@ -154,47 +154,53 @@ namespace UsbHid
         {
             Dictionary<string, UsbHidBaseDevice> pChangedDevices = new Dictionary<string, UsbHidBaseDevice>();
             Dictionary<string, UsbHidBaseDevice> pAddedDevices = new Dictionary<string, UsbHidBaseDevice>();
-            Dictionary<string, UsbHidBaseDevice> pRemovedDevices = new Dictionary<string, UsbHidBaseDevice>( m_pDevices );
-
-            foreach ( UsbHidBaseDevice pDevice in EnumerateDevices() )
+            Dictionary<string, UsbHidBaseDevice> pRemovedDevices;
+            // The polling thread holds the lock while it reads and changes the map, as
+            // AddSimulator and RemoveSimulator may change it on another thread.
+            lock ( m_pDevices )
             {
-                string sPath = pDevice.Path;
+                pRemovedDevices = new Dictionary<string, UsbHidBaseDevice>( m_pDevices );
 
-                pRemovedDevices.Remove( sPath );
-                UsbHidBaseDevice pPreviousDevice;
-                if ( m_pDevices.TryGetValue( sPath, out pPreviousDevice ) )
+                foreach ( UsbHidBaseDevice pDevice in EnumerateDevices() )
                 {
-                    // Device already exists in the list
-                    if ( pDevice.Equals( pPreviousDevice ) )
+                    string sPath = pDevice.Path;
+
+                    pRemovedDevices.Remove( sPath );
+                    UsbHidBaseDevice pPreviousDevice;
+                    if ( m_pDevices.TryGetValue( sPath, out pPreviousDevice ) )
                     {
-                        // Everything identical
+                        // Device already exists in the list
+                        if ( pDevice.Equals( pPreviousDevice ) )
+                        {
+                            // Everything identical
+                            continue;
+                        }
+
+
+                        m_pDevices[sPath] = pDevice;
+                        pChangedDevices[sPath] = pDevice;
+                    }
+                    else
+                    {
+                        // Device new to the list
+                        m_pDevices[sPath] = pDevice;
+                        pAddedDevices[sPath] = pDevice;
+                    }
+                }
+
+                // Remove old devices
+                foreach ( string sPath in pRemovedDevices.Keys.ToArray<string>() )
+                {
+                    // Simulators stay in the map and raise no removed event when they are missing from
+                    // the enumeration.
+                    if ( pRemovedDevices[sPath] is UsbHidSimulator )
+                    {
+                        pRemovedDevices.Remove( sPath );
                         continue;
                     }
 
-
-                    m_pDevices[sPath] = pDevice;
-                    pChangedDevices[sPath] = pDevice;
+                    m_pDevices.Remove( sPath );
                 }
-                else
-                {
-                    // Device new to the list
-                    m_pDevices[sPath] = pDevice;
-                    pAddedDevices[sPath] = pDevice;
-                }
-            }
-
-            // Remove old devices
-            foreach ( string sPath in pRemovedDevices.Keys.ToArray<string>() )
-            {
-                // Simulators stay in the map and raise no removed event when they are missing from
-                // the enumeration.
-                if ( pRemovedDevices[sPath] is UsbHidSimulator )
-                {
-                    pRemovedDevices.Remove( sPath );
-                    continue;
-                }
-
-                m_pDevices.Remove( sPath );
             }
 
 
