@@ -287,7 +287,7 @@ namespace UsbHid
                 switch ( eLibrary )
                 {
                     case TUsbHidLibrary.HidLibrary:
-                        pResult = new HibLibraryWrapper();
+                        pResult = new HidLibraryWrapper();
                         break;
                     case TUsbHidLibrary.HidApi:
                         pResult = new HidApiWrapper();

@@ -12,7 +12,7 @@ namespace UsbHid
     /// Back-end on HidSharp. A device's stream is opened at its first transfer and closed when the
     /// device is removed.
     /// </summary>
-    internal class HibLibraryWrapper : UsbHidHost
+    internal class HidLibraryWrapper : UsbHidHost
     {
         private class HidSharpDevice : UsbHidBaseDevice
         {
